@@ -1,0 +1,18 @@
+#pragma warning disable SA1649, SA1402
+namespace Dalveto.Desktop.Core;
+
+using System;
+using System.Text.Json.Serialization;
+
+/// <summary>Wire models of the central API.</summary>
+public sealed record SessionTicket([property: JsonPropertyName("token")] string Token, [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt)
+{
+    public override string ToString() => "DALVETO session (protected)";
+}
+
+public sealed record DeviceGrant([property: JsonPropertyName("id")] string Id, [property: JsonPropertyName("confirmation_code")] string ConfirmationCode, [property: JsonPropertyName("telegram_url")] string TelegramUrl, [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt);
+
+public sealed record PollResult([property: JsonPropertyName("status")] string Status, [property: JsonPropertyName("token")] string? Token, [property: JsonPropertyName("expires_at")] DateTimeOffset? ExpiresAt)
+{
+    public override string ToString() => "DALVETO login: " + Status;
+}
