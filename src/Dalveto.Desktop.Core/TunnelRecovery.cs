@@ -91,6 +91,18 @@ internal sealed class TunnelHealth
     private int trafficFailures;
     private long lastRx;
 
+    /// <summary>Проверка маршрутов раунда: false — сбой пока терпим (limited), повторный или до проверки — исключение.</summary>
+    public bool Routes(Action check, bool validated, bool guarded)
+    {
+        try { check(); routeFailures = 0; return true; }
+        catch (Exception error) when (error is TunnelInterruptedException or TunnelNetworkException)
+        {
+            // Без защиты WFP трафик при сломанных маршрутах может уйти мимо туннеля: терпим меньше повторов.
+            if (!validated || ++routeFailures > (guarded ? 5 : 2)) throw;
+            return false;
+        }
+    }
+
     public void Traffic(bool online, bool validated, long rx)
     {
         trafficFailures = online || rx > lastRx ? 0 : trafficFailures + 1;

@@ -48,10 +48,7 @@ internal static class Program
         {
             if (args.Length == 1 && args[0] == "--verify-engine")
             {
-                NativeRuntime.Verify(Path.Combine(AppContext.BaseDirectory, "tunnel.dll"), "0E700CD6696B7D7D7CC43B91FD639434F8BDDE6D00CB671BC3346A0AFC52BD74");
-                NativeRuntime.Verify(Path.Combine(AppContext.BaseDirectory, "wintun.dll"), "E5DA8447DC2C320EDC0FC52FA01885C103DE8C118481F683643CACC3220DAFCE");
-                NativeRuntime.Verify(Path.Combine(AppContext.BaseDirectory, "xray.exe"), "D5B558191CCCB1E92A5772B68B8CAB67717B26F634B0F15153215F65AE982A7E");
-                NativeRuntime.Verify(Path.Combine(AppContext.BaseDirectory, "awgbridge.exe"), "BD817645A0799359BE739527B15F1DFB09DB75EDFE55877BECD95BE12377F784");
+                foreach (var (file, sha256) in NativeRuntime.NativeFiles) NativeRuntime.Verify(Path.Combine(AppContext.BaseDirectory, file), sha256);
                 var bridgePath = Path.Combine(AppContext.BaseDirectory, "awgbridge.exe");
                 var bridgeCheck = new ProcessStartInfo(bridgePath)
                 {

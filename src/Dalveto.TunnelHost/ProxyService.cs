@@ -89,7 +89,7 @@ internal static class ProxyService
             var config = plan.Xray;
             if (plan.Awg is not null)
             {
-                try { bridge = await XrayProcess.Start(Path.Combine(NativeRuntime.Installed, "awgbridge.exe"), JsonSerializer.Serialize(plan.Awg), awgBridge: true); }
+                try { bridge = await XrayProcess.Start(Path.Combine(NativeRuntime.Installed, "awgbridge.exe"), JsonSerializer.Serialize(plan.Awg), bridge: true); }
                 catch { throw new ProxyFailure(ProxyFailure.Bridge); }
                 config["outbounds"]![0]!["settings"]!["servers"]![0]!["port"] = bridge.Port;
             }
