@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         SelfhostOpenButton.Visibility = present ? Visibility.Visible : Visibility.Collapsed;
         SelfhostSent.Visibility = !present && selfhostInvoiceSent ? Visibility.Visible : Visibility.Collapsed;
         SelfhostChoices.Visibility = !present && !selfhostInvoiceSent ? Visibility.Visible : Visibility.Collapsed;
-        var days = offered?.Days is > 0 ? offered.Days.Value : 30;
+        var days = offered?.Days is > 0 ? offered.Days : 30;
         SelfhostOwnButton.Content = offered?.PriceOf("own") is { } own ? $"Выбрать · {own} ₽ / {days} дней" : "Выбрать";
         SelfhostManagedButton.Content = offered?.PriceOf("managed") is { } managed ? $"Выбрать · {managed} ₽ / {days} дней" : "Выбрать";
         var job = offered?.Install;

@@ -23,7 +23,6 @@ public partial class MainWindow : Window
     DateTimeOffset lastAvailabilityAt;
 
     ClientPreferences clientPreferences = new();
-    bool initializingClientOptions;
     List<DeviceInfo> devices = [];
     bool devicesBusy;
     ErrorCard? errorCard;
@@ -34,7 +33,7 @@ public partial class MainWindow : Window
     TenantResponse? tenant;
     bool selfhostBusy, selfhostInvoiceSent, tenantKeysFull;
     bool serviceRulesBusy;
-    readonly SpeedHistory speed = new(40);
+    readonly SpeedHistory speed = new(TimeSpan.FromSeconds(40));
     DateTimeOffset? sessionStarted;
     TunnelEvent? latestSessionUpdate;
     long sessionHandshake;
@@ -59,8 +58,7 @@ public partial class MainWindow : Window
     SignedUpdateSource? updateSource;
     Velopack.UpdateManager? updateManager;
     Velopack.UpdateInfo? availableUpdate;
-    UpdateSettings updateSettings = new();
-    bool initializingUpdates, updateBusy, updateReady;
+    bool updateBusy, updateReady;
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -114,9 +112,9 @@ public partial class MainWindow : Window
         await RefreshAvailability();
         var keyBusy = await KeyIsBusy(cancel);
         if (cancel.IsCancellationRequested) return null;
-        var order = AutoSelect.Plan(bundle.Profiles.Select(p => Candidate(p, keyBusy)));
+        var order = AutoSelect.Attempts(bundle.Profiles.Select(p => Candidate(p, keyBusy)));
         if (order.Count == 0) throw new InvalidOperationException("Нет доступного для Auto протокола");
-        if (order[0].Id != ProfileList.SelectedValue) ShowAutoChoice(order[0]);
+        if (order[0].Id != ProfileList.SelectedValue) ShowAutoChoice(bundle.Profiles.First(p => p.Id == order[0].Id));
         return [.. order.Select(choice => bundle.Profiles.First(p => p.Id == choice.Id))];
     }
 
@@ -181,6 +179,18 @@ public partial class MainWindow : Window
             }
             await Task.WhenAll(tasks);
             if (!cancel.IsCancellationRequested && ReferenceEquals(bundle?.Profiles, profiles)) RefreshAutoChoice();
+
+            // Не больше трёх проверок сразу и не дольше 12 с на все: неуспевший узел считается неответившим.
+            async Task<ProbeResult> ProbeTarget(ProbeTarget target)
+            {
+                try
+                {
+                    await slots.WaitAsync(cancel.Token);
+                    try { return await EndpointProbe.Measure(target, cancel.Token); }
+                    finally { slots.Release(); }
+                }
+                catch (OperationCanceledException) when (!lifetime.IsCancellationRequested) { return new(target.Transport, null); }
+            }
         }
         catch (OperationCanceledException) { }
         catch

@@ -9,10 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using Dalveto.Desktop.Models;
-using Dalveto.Desktop.Networking;
-using Dalveto.Desktop.Services;
-using Dalveto.Desktop.Views;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaColor = System.Windows.Media.Color;
 using MediaBrushes = System.Windows.Media.Brushes;
@@ -61,7 +57,7 @@ public partial class MainWindow
 
     private async void ServiceRulesTick(object? sender, EventArgs e)
     {
-        await RefreshServiceRules(forceProfile: false);
+        await RefreshServiceRules(force: false);
     }
 
     private void ChartAnimationTick(object? sender, EventArgs e)
@@ -73,7 +69,7 @@ public partial class MainWindow
     {
         if (SessionCard.Visibility == Visibility.Visible)
         {
-            DrawSpeed(DateTimeOffset.UtcNow, instant: false);
+            DrawSpeed(DateTimeOffset.UtcNow, ease: false);
         }
     }
 

@@ -55,9 +55,9 @@ public partial class MainWindow : Window
                     new TenantRelay("home.example", 40000, "relay.example", "relay.example", ["relay.example", "203.0.113.10", "203.0.113.20", "203.0.113.30"], false)),
                 [
                     new TenantKey(1, "Мама, телефон", "10.8.1.2", now.AddMinutes(-1).ToUnixTimeSeconds(), 734_003_200, 52_428_800),
-                    new TenantKey(2, "Папа, ноутбук", "10.8.1.3", now.AddHours(-5).ToUnixTimeSeconds(), 1_288_490_188, 104_857_600, OwnerState: "paused"),
-                    new TenantKey(4, "Гость", "10.8.1.5", OwnerUntil: now.AddDays(6)),
-                    new TenantKey(3, "Брат, AmneziaVPN", "10.8.1.4", Client: "amnezia"),
+                    new TenantKey(2, "Папа, ноутбук", "10.8.1.3", now.AddHours(-5).ToUnixTimeSeconds(), 1_288_490_188, 104_857_600, KeyStatus: "paused"),
+                    new TenantKey(4, "Гость", "10.8.1.5", ExpiresAt: now.AddDays(6)),
+                    new TenantKey(3, "Брат, AmneziaVPN", "10.8.1.4", Kind: "amnezia"),
                 ])
             : null;
         if (mode == "selfhost-offer") selfhost = selfhost with { Active = false, Server = false, Kind = null, PaidUntil = null };
@@ -158,8 +158,8 @@ public partial class MainWindow : Window
     {
         if (update.Rx > 0 || update.Tx > 0)
         {
-            ReceivedText.Text = FormatBytes(update.Rx);
-            SentText.Text = FormatBytes(update.Tx);
+            ReceivedText.Text = TenantFormat.Bytes(update.Rx);
+            SentText.Text = TenantFormat.Bytes(update.Tx);
         }
         // 0 means "no handshake" (wg show) — keep the last known one rather than erase it.
         if (update.Handshake > 0) sessionHandshake = update.Handshake;
@@ -230,24 +230,13 @@ public partial class MainWindow : Window
         Geometry Chart(bool down, bool fill)
         {
             var geometry = new StreamGeometry();
+            if (speed.Curve(at, width, band, down, shownPeak) is not { } curve) return geometry;
             using var draw = geometry.Open();
-            var first = false;
-            var lastX = 0.0;
-            for (var i = 0; i < SpeedHistory.Window; i++)
-            {
-                var x = (i + 0.5) * width / SpeedHistory.Window;
-                lastX = x;
-                var value = speed.ValueAt(at - TimeSpan.FromSeconds(SpeedHistory.Window - 1 - i), down);
-                var y = top + band - value / shownPeak * band;
-                var point = new Point(x, y);
-                if (!first)
-                {
-                    draw.BeginFigure(fill ? new Point(x, top + band) : point, fill, false);
-                    first = true;
-                }
-                draw.LineTo(point, true, false);
-            }
-            if (fill) { draw.LineTo(new Point(lastX, top + band), false, false); }
+            Point At(ChartPoint point) => new(point.X, top + point.Y);
+            draw.BeginFigure(fill ? new Point(curve.Start.X, top + band) : At(curve.Start), fill, false);
+            if (fill) draw.LineTo(At(curve.Start), false, false);
+            foreach (var segment in curve.Segments) draw.BezierTo(At(segment.Control1), At(segment.Control2), At(segment.End), true, false);
+            if (fill) { draw.LineTo(new Point(curve.Segments[^1].End.X, top + band), false, false); }
             return geometry;
         }
     }
@@ -283,7 +272,7 @@ public partial class MainWindow : Window
             return;
         }
         SiteRouteText.Text = $"{result.Host}: {result.RouteLabel}";
-        SiteRouteText.Foreground = (Brush)FindResource(result.Route == RouteDecision.Vpn ? "SuccessBrush" : "AccentBrush");
+        SiteRouteText.Foreground = (Brush)FindResource(result.Route == SiteRoute.Vpn ? "SuccessBrush" : "AccentBrush");
         var detail = SiteCheck.Explain(result, split);
         // Reasoning about saved rules must never reason about rules the screen merely displays —
         // and a change the software has not applied must not pretend to have already met the web.
@@ -378,7 +367,7 @@ public partial class MainWindow : Window
         var state = Text("0 из 1000", 4, true, 6);
         comment.TextChanged += (_, _) =>
         {
-            var left = Math.Max(0, 1000 - SupportMessageLength(comment.Text));
+            var left = Math.Max(0, 1000 - SupportReport.Comment(comment.Text).Length);
             state.Text = $"{1000 - left} из 1000";
             state.Foreground = (Brush)FindResource(left < 100 ? "WarningBrush" : "MutedBrush");
         };
@@ -387,7 +376,7 @@ public partial class MainWindow : Window
         var cancel = new Button { Content = "Отмена", IsCancel = true };
         actions.Children.Add(send); actions.Children.Add(cancel); Grid.SetRow(actions, 5); root.Children.Add(actions);
         cancel.Click += (_, _) => dialog.Close();
-        send.Click += (_, _) => { dialog.Close(); _ = SendSupport(CommentText(comment.Text), SupportReport.With(report, comment.Text), "Диагностика отправлена"); };
+        send.Click += (_, _) => { dialog.Close(); _ = SendSupport(SupportReport.Comment(comment.Text), SupportReport.With(report, comment.Text), "Диагностика отправлена"); };
         dialog.Content = root;
         return dialog;
 

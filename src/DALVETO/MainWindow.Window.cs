@@ -26,7 +26,7 @@ public partial class MainWindow
                 busy.Add(p.Id);
                 p.SetAvailability("Ключ занят другим устройством",
                     "Ключ AmneziaWG используется на другом устройстве аккаунта; "
-                    + "«Авто» выбирает другой протокол", KeyBusy: true, p.AvailabilityMs);
+                    + "«Авто» выбирает другой протокол", true, p.AvailabilityMs);
             }
         }
         var candidates = AutoSelect.Attempts(profiles.Select(p => Candidate(p, busy.Contains(p.Id))));

@@ -40,9 +40,7 @@ public partial class MainWindow : Window
     {
         Interval = TimeSpan.FromSeconds(60)
     };
-    private readonly ClientPreferences clientPreferences = new();
     private bool initializingClientOptions = true;
-    private readonly List<DeviceInfo> devices = [];
     private readonly System.Windows.Threading.DispatcherTimer selfhostPoll = new()
     {
         Interval = TimeSpan.FromSeconds(3)
@@ -51,11 +49,7 @@ public partial class MainWindow : Window
     {
         Interval = TimeSpan.FromHours(1)
     };
-    private readonly SpeedHistory speed = new();
     private readonly System.Windows.Threading.DispatcherTimer sessionTimer = new() { Interval = TimeSpan.FromSeconds(1) };
-    private readonly List<(WinForms.ToolStripMenuItem Item, string Endpoint)> trayProtocols = [];
-    private readonly Dictionary<string, (Icon Icon, nint Handle)> trayIcons = [];
-    private string trayLook = "";
     #endregion
     #region Состояние обновлений
     private UpdateSettings updateSettings = new();
@@ -119,7 +113,7 @@ public partial class MainWindow : Window
                 StartUpdates();
             }
         };
-        Closing += CloseWithTunnel;
+        Closing += OnClosing;
         Closed += (_, _) =>
         {
             DisposeTray();

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace Dalveto.Desktop.Core;
 
-public sealed record SelfhostJob(string State, string? Step, string? Message)
+public sealed record SelfhostJob(string State, string? Step, string? Message = null)
 {
     [JsonPropertyName("state")] public string State { get; init; } = State;
     [JsonPropertyName("step")] public string? Step { get; init; } = Step;

@@ -37,8 +37,8 @@ public sealed record DeviceInfo(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("platform")] string Platform,
     [property: JsonPropertyName("created_at")] DateTimeOffset CreatedAt,
-    [property: JsonPropertyName("last_seen_at")] DateTimeOffset? LastSeenAt,
-    [property: JsonPropertyName("current")] bool Current)
+    [property: JsonPropertyName("last_seen_at")] DateTimeOffset? LastSeenAt = null,
+    [property: JsonPropertyName("current")] bool Current = false)
 {
     [JsonIgnore] public string Title => string.IsNullOrWhiteSpace(Name) ? "Без имени" : Name.Trim();
 

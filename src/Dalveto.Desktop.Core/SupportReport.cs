@@ -16,6 +16,14 @@ public static class SupportReport{
   var value=(text??"").Trim();
   return value.Length>MaxComment?value[..MaxComment].TrimEnd():value;
  }
+ /// <summary>Слова пользователя, затем отчёт; всё вместе не длиннее MaxReport.</summary>
+ public static string With(string report,string? comment)
+ {
+  var words=Comment(comment);
+  var head=words.Length==0?"":"Комментарий пользователя:\n"+words+"\n\n";
+  var tail=Tail(report);var room=Math.Max(0,MaxReport-head.Length);
+  return head+(tail.Length>room?tail[^room..]:tail);
+ }
  public static string? Read(string path)
  {
   try

@@ -24,9 +24,9 @@ namespace Dalveto.Desktop.Core
         [property: JsonPropertyName("id")] int Id,
         [property: JsonPropertyName("label")] string Label,
         [property: JsonPropertyName("address")] string Address,
-        [property: JsonPropertyName("latest_handshake")] long? LatestHandshake,
-        [property: JsonPropertyName("rx_bytes")] long RxBytes,
-        [property: JsonPropertyName("tx_bytes")] long TxBytes,
+        [property: JsonPropertyName("latest_handshake")] long? LatestHandshake = null,
+        [property: JsonPropertyName("rx_bytes")] long RxBytes = 0,
+        [property: JsonPropertyName("tx_bytes")] long TxBytes = 0,
         [property: JsonPropertyName("kind")] string? Kind = null,
         [property: JsonPropertyName("status")] string? KeyStatus = null,
         [property: JsonPropertyName("expires_at")] DateTimeOffset? ExpiresAt = null)
