@@ -68,13 +68,12 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Занят ли общий ключ аккаунта (AmneziaWG 3.1) другим устройством; без ответа сервера — не занят.</summary>
+    /// <summary>Занят ли общий ключ аккаунта (AmneziaWG 3.1) другим устройством.</summary>
     async Task<bool> KeyIsBusy(CancellationToken ct)
     {
         var shared = bundle?.Profiles.FirstOrDefault(p => p.AutoEligible && KeyUsage.SharedKey(p.Protocol));
         if (shared is null) return false;
-        try { return await KeyGuard.Busy(api, shared.Protocol, KeyUsage.Default, ct); }
-        catch (ApiException error) when (error.Transient) { return false; }
+        return await KeyGuard.Busy(api, shared.Protocol, KeyUsage.Default, ct);
     }
 
     /// <summary>Ход подключения из сетевого сервиса.</summary>

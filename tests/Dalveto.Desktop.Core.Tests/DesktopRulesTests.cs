@@ -46,6 +46,8 @@ public class DesktopRulesTests
         Assert.False(await KeyGuard.Busy(api, "awg31", KeyUsage.Default, default));
         var unchecked_ = new FakeServer(_ => FakeServer.Json("""{"busy":true,"checked":false}"""));
         Assert.False(await KeyGuard.Busy(unchecked_.Api(), "awg31", KeyUsage.Default, default));
+        Assert.False(await KeyGuard.Busy(new FakeServer(_ => throw new HttpRequestException()).Api(), "awg31", KeyUsage.Default, default));
+        await Assert.ThrowsAsync<ApiException>(() => KeyGuard.Busy(new FakeServer(_ => FakeServer.Json("{}", System.Net.HttpStatusCode.Unauthorized)).Api(), "awg31", KeyUsage.Default, default));
     }
 
     [Fact]
