@@ -104,7 +104,7 @@ internal sealed class KernelGuard
             engine.DeleteLayer(WfpNative.Sublayer);
             engine.Commit();
         }
-        File.Delete(GuardStatus.FilePath);
+        if (File.Exists(GuardStatus.FilePath)) File.Delete(GuardStatus.FilePath);
     }
 
     private static void Remove(WfpNative.Engine engine)
