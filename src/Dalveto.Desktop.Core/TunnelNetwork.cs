@@ -31,7 +31,7 @@ public sealed record TunnelNetworkSnapshot(
     }
 }
 
-public sealed class TunnelNetworkException(TunnelNetworkSnapshot snapshot) : Exception
+public sealed class TunnelNetworkException(TunnelNetworkSnapshot snapshot) : Exception(snapshot.Failure())
 {
     public TunnelNetworkSnapshot Snapshot { get; } = snapshot;
 }

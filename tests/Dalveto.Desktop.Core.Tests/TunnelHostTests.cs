@@ -95,7 +95,7 @@ public class TunnelHostTests
         var snapshot = new TunnelNetworkSnapshot("DALVETO-AWG", null, "Missing", [], [], []);
         var attempt = Program.FailedAttempt(new TunnelNetworkException(snapshot), snapshot, null, false, Running);
         Assert.Equal("cleanup-error", attempt.Error!.State);
-        Assert.EndsWith("Служба ещё останавливается. Дождитесь завершения.", attempt.Error.Message);
+        Assert.Equal(snapshot.Failure() + " Служба ещё останавливается. Дождитесь завершения.", attempt.Error.Message);
         Assert.Same(snapshot, attempt.Error.Network);
         Assert.False(attempt.Retryable);
     }
