@@ -153,7 +153,8 @@ internal sealed class KernelGuard
 
     private static void Save(GuardStatus status)
     {
-        NativeRuntime.ProtectedDirectory(GuardStatus.DirectoryPath);
+        // Снимок читает и приложение пользователя (GuardStatus.Read): пишут его только служба и администраторы.
+        NativeRuntime.ProtectedDirectory(GuardStatus.DirectoryPath, usersRead: true);
         var temporary = GuardStatus.FilePath + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(status));
         File.Move(temporary, GuardStatus.FilePath, true);

@@ -64,13 +64,16 @@ internal static class NativeRuntime
         }
     }
 
-    /// <summary>Папка, доступная только LocalSystem и администраторам, без наследования.</summary>
-    public static string ProtectedDirectory(string path)
+    /// <summary>Папка, доступная только LocalSystem и администраторам, без наследования; usersRead — пользователи только читают.</summary>
+    public static string ProtectedDirectory(string path, bool usersRead = false)
     {
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(true, false);
         foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        if (usersRead)
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.ReadAndExecute,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
         var directory = new DirectoryInfo(path);
         directory.Create(security);
