@@ -50,11 +50,7 @@ internal sealed class KernelGuard
     /// <summary>Заранее разрешённые адреса: хост сервера, API и серверы профилей, не больше восьми.</summary>
     private static async Task<Dictionary<string, string[]>> Resolve(ProfileBundle bundle, string host, IPAddress endpoint)
     {
-        var hosts = bundle.Profiles.Where(p => p.CanConnect).Select(p =>
-        {
-            try { return p.Format == "awg-conf" ? new Uri("udp://" + AwgConfiguration.Parse(p.Payload).Endpoint).DnsSafeHost : ProxyProfile.Parse(p.Payload, p.Protocol).Host; }
-            catch (ApiException) { return null; }
-        }).OfType<string>().Prepend(new Uri(DalvetoApi.ProductionUrl).Host).Prepend(host)
+        var hosts = bundle.Profiles.Where(p => p.CanConnect).Select(p => EndpointProbe.Target(p)?.Host).OfType<string>().Prepend(new Uri(DalvetoApi.ProductionUrl).Host).Prepend(host)
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(8).ToArray();
         var lookups = hosts.Select(async name =>
         {
@@ -118,8 +114,7 @@ internal sealed class KernelGuard
     {
         try
         {
-            using var engine = new WfpNative.Engine();
-            WfpNative.VerifyLayout();
+            using var engine = new WfpNative.Engine(); // открытие движка проверяет и WfpNative.VerifyLayout
             engine.Begin();
             engine.EnsureLayer(WfpNative.Sublayer);
             engine.Add(WfpNative.Key("self-test"), WfpNative.Layers[0], WfpNative.Sublayer, false, 0, WfpNative.Scalar(WfpNative.RemotePort, 2, 9));
