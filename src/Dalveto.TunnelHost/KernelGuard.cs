@@ -52,6 +52,8 @@ internal sealed class KernelGuard
     {
         var hosts = bundle.Profiles.Where(p => p.CanConnect).Select(p => EndpointProbe.Target(p)?.Host).OfType<string>().Prepend(new Uri(DalvetoApi.ProductionUrl).Host).Prepend(host)
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(8).ToArray();
+        // Под действующей защитой DNS закрыт: узел без ответа сохраняет адреса текущего снимка.
+        var saved = GuardStatus.Read();
         var lookups = hosts.Select(async name =>
         {
             using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(3));
@@ -62,7 +64,8 @@ internal sealed class KernelGuard
         var resolved = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < hosts.Length; i++)
         {
-            var list = (i == 0 ? addresses[i].Prepend(endpoint) : addresses[i])
+            var found = addresses[i].Length > 0 ? addresses[i] : saved.Addresses(hosts[i]);
+            var list = (i == 0 ? found.Prepend(endpoint) : found)
                 .Where(ip => !IPAddress.IsLoopback(ip) && !ip.Equals(IPAddress.Any) && !ip.Equals(IPAddress.IPv6Any))
                 .Select(ip => ip.ToString()).Distinct().Take(8).ToArray();
             if (list.Length > 0) resolved[hosts[i]] = list;

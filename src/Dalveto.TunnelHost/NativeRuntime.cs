@@ -53,7 +53,7 @@ internal static class NativeRuntime
             return;
         }
         foreach (var (file, sha256) in NativeFiles) Verify(Path.Combine(source, file), sha256);
-        ProtectedDirectory(Installed);
+        ProtectedDirectory(Installed, usersRead: true);
         foreach (var file in NativeFiles.Select(f => f.File).Prepend("Dalveto.TunnelHost.exe"))
             File.Copy(Path.Combine(source, file), Path.Combine(Installed, file), true);
         foreach (var (file, sha256) in NativeFiles) Verify(Path.Combine(Installed, file), sha256);
