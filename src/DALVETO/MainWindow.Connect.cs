@@ -45,6 +45,8 @@ public partial class MainWindow
                 return;
             }
             var rules = SplitStore.Load();
+            // Подключение уходит с сохранёнными правилами: просьба переподключиться выполнена.
+            if (RoutingSaveState.Text.StartsWith("Сохранено. Переподключитесь", StringComparison.Ordinal)) RoutingSaveState.Text = "Сохранено";
             for (var index = 0; index < candidates.Count; index++)
             {
                 var profile = candidates[index];
@@ -177,7 +179,7 @@ public partial class MainWindow
     {
         if (working || tunnel.IsActive) return;
         Busy(true);
-        try { await tunnel.Control("restore-internet", new Progress<TunnelEvent>(update => TunnelStatus.Text = update.Message), lifetime.Token); }
+        try { await tunnel.Control("restore-internet", new Progress<TunnelEvent>(update => Status(update.Message)), lifetime.Token); }
         catch (Exception error) { Handle(error); }
         finally
         {

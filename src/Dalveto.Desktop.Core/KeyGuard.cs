@@ -15,9 +15,9 @@ public static class KeyGuard
     public static async Task<bool> Busy(DalvetoApi api, string protocol, KeyUsage usage, CancellationToken ct)
     {
         if (!KeyUsage.SharedKey(protocol)) return false;
-        // Сервер недоступен — занятость неизвестна: подключение не останавливается, ключ проверит сам сервер.
+        // Сервер не может ответить о ключе — занятость неизвестна: подключение не останавливается, ключ проверит сам сервер.
         try { return await api.CheckTunnel(protocol, usage.IdleSeconds, ct, usage.Profile) is { Checked: true, Busy: true }; }
-        catch (ApiException error) when (error.Transient) { return false; }
+        catch (ApiException error) when (!error.Unauthorized) { return false; }
     }
 
     public static string Message(string protocolLabel) =>

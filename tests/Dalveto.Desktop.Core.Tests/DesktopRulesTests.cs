@@ -47,6 +47,8 @@ public class DesktopRulesTests
         var unchecked_ = new FakeServer(_ => FakeServer.Json("""{"busy":true,"checked":false}"""));
         Assert.False(await KeyGuard.Busy(unchecked_.Api(), "awg31", KeyUsage.Default, default));
         Assert.False(await KeyGuard.Busy(new FakeServer(_ => throw new HttpRequestException()).Api(), "awg31", KeyUsage.Default, default));
+        foreach (var cannotSay in new[] { FakeServer.Json("{}", System.Net.HttpStatusCode.NotFound), FakeServer.Json("{}", System.Net.HttpStatusCode.TooManyRequests), FakeServer.Json("<html>") })
+            Assert.False(await KeyGuard.Busy(new FakeServer(_ => cannotSay).Api(), "awg31", KeyUsage.Default, default));
         await Assert.ThrowsAsync<ApiException>(() => KeyGuard.Busy(new FakeServer(_ => FakeServer.Json("{}", System.Net.HttpStatusCode.Unauthorized)).Api(), "awg31", KeyUsage.Default, default));
     }
 
