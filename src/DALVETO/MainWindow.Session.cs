@@ -71,11 +71,12 @@ public partial class MainWindow : Window
     {
         if (initializingClientOptions) return;
         clientPreferences.AutoSelect = AutoOption.IsChecked == true;
+        string? failure = null;
         if (!previewMode)
             try { clientPreferences.Save(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Status("Не удалось сохранить настройку «Авто»"); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { failure = "Не удалось сохранить настройку «Авто»"; }
         ApplyAutoMode();
-        Status(AutoMode ? "«Авто»: DALVETO сам выберет самый быстрый доступный протокол" : "Выберите протокол в списке");
+        Status(failure ?? (AutoMode ? "«Авто»: DALVETO сам выберет самый быстрый доступный протокол" : "Выберите протокол в списке"));
     }
 
     void ApplyAutoMode()

@@ -39,7 +39,7 @@ public sealed class SignedUpdateSource : IUpdateSource, IDisposable
                 using var response=await http.GetAsync(uri,cts.Token);
                 if(!response.IsSuccessStatusCode) throw new ApiException("Источник обновлений недоступен", false, false, (int)response.StatusCode);
                 var bytes=await ReadLimited(response,256*1024,cts.Token);
-                var signature=await (await http.GetAsync(new Uri(uri+".sig"),cts.Token)).Content.ReadAsStringAsync(cts.Token);
+                using var signatureResponse=await http.GetAsync(new Uri(uri+".sig"),cts.Token); var signature=await signatureResponse.Content.ReadAsStringAsync(cts.Token);
                 var feed=VerifyFeed(bytes,signature,channel);
                 preferred=origin;
                 return feed;

@@ -34,7 +34,7 @@ public sealed class SpeedHistory
         if (previous is { } prev)
         {
             var seconds = (at - prev.At).TotalSeconds;
-            if (seconds < 0.2 && rx >= prev.Rx && tx >= prev.Tx) return;
+            if (seconds is >= 0 and < 0.2 && rx >= prev.Rx && tx >= prev.Tx) return;
             if (seconds > 0 && rx >= prev.Rx && tx >= prev.Tx)
                 samples.Add(new SpeedSample(at, (rx - prev.Rx) / seconds, (tx - prev.Tx) / seconds));
         }

@@ -80,7 +80,9 @@ public sealed class UpdateSettings
         if (!File.Exists(original)) return;
         var directory = Path.Combine(DirectoryPath, "update-backups");
         Directory.CreateDirectory(directory);
-        File.Copy(original, Path.Combine(directory, $"routing-{version}-{DateTime.UtcNow:yyyyMMddHHmmss}.json"));
+        var copy = Path.Combine(directory, $"routing-{version}-{DateTime.UtcNow:yyyyMMddHHmmss}.json");
+        File.Copy(original, copy);
+        File.SetLastWriteTimeUtc(copy, DateTime.UtcNow);
         foreach (var old in new DirectoryInfo(directory).GetFiles("routing-*.json").OrderByDescending(
                      f => f.LastWriteTimeUtc).Skip(5))
             old.Delete();
