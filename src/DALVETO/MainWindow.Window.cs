@@ -36,8 +36,8 @@ public partial class MainWindow
                 ?? throw new ApiException("«Авто» не нашёл доступный протокол. Обновите список или выберите протокол вручную", false);
             PresentState("error");
             TunnelStatus.Text = KeyGuard.Message(busyItem.ProtocolLabel);
-            ShowError(ErrorCard.Create(ErrorKind.KeyBusy, Protocol: busyItem.ProtocolLabel,
-                Available: AvailableProtocols(), KeyBusy: true));
+            ShowError(ErrorCard.Create(ErrorKind.KeyBusy, protocol: busyItem.ProtocolLabel,
+                available: AvailableProtocols(), keyBusy: true));
             return [];
         }
         return candidates.Select(a => profiles.First(p => p.Id == a.Id)).ToList();

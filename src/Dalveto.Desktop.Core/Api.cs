@@ -196,7 +196,7 @@ public sealed class DalvetoApi : IDisposable
 
     public async Task<int> SendDiagnostics(string appVersion, string comment, string report, CancellationToken ct)
     {
-        if (report.Length > 60_000 || report.Length == 0 || comment.Length > 1_000)
+        if (report.Length > SupportReport.MaxReport || report.Length == 0 || comment.Length > SupportReport.MaxComment)
             throw new ApiException("Слишком большой отчёт диагностики");
         var ticket = await Send<SupportTicket>(HttpMethod.Post, "support/diagnostics",
             new { platform = "windows", app_version = appVersion, comment, report }, true, ct);
@@ -242,7 +242,7 @@ public sealed class DalvetoApi : IDisposable
         label = (label ?? "").Trim();
         if (label is { Length: 0 or > 64 })
             throw new ApiException("Подпись ключа — от 1 до 64 знаков");
-        var r = await Send<IssuedCodeResponse>(HttpMethod.Post, "tenant/keys", KeyBody(label, "dalveto", days), true, ct);
+        var r = await Send<IssuedCodeResponse>(HttpMethod.Post, "tenant/keys", KeyBody(label, TenantKeyKinds.Dalveto, days), true, ct);
         return Issued(r, label);
     }
 
@@ -251,7 +251,7 @@ public sealed class DalvetoApi : IDisposable
         if (days is < 1 or > 365)
             throw new ApiException("Срок ключа — от 1 до 365 дней");
         Dictionary<string, object?> body = new() { ["label"] = label };
-        if (kind != "dalveto") body["kind"] = kind;
+        if (kind != TenantKeyKinds.Dalveto) body["kind"] = kind;
         if (days is int d) body["days"] = d;
         return body;
     }
@@ -267,7 +267,7 @@ public sealed class DalvetoApi : IDisposable
         if (label is { Length: 0 or > 64 })
             throw new ApiException("Подпись ключа — от 1 до 64 знаков");
         var r = await Send<KeyConfigResponse>(HttpMethod.Post, "tenant/keys",
-            KeyBody(label, "amnezia", days), true, ct);
+            KeyBody(label, TenantKeyKinds.Amnezia, days), true, ct);
         return Config(r, label);
     }
 

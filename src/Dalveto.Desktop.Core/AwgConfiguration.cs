@@ -91,9 +91,8 @@ public sealed class AwgConfiguration
                 if (!new[] { "on", "off", "0", "1", "true", "false" }.Contains(value.ToLowerInvariant())) throw Invalid();
                 break;
             default:
-                string parameter = value;
                 string name = key.ToLowerInvariant();
-                if (!Range(parameter, (uint)(name.StartsWith('h') || name.Contains("time") || name is "maxhandshakeattempts" or "contentpaddingaddition" ? -1 : 65535))) throw Invalid();
+                if (!Range(value, name.StartsWith('h') || name.Contains("time") || name is "maxhandshakeattempts" or "contentpaddingaddition" ? uint.MaxValue : 65535)) throw Invalid();
                 break;
         }
     }

@@ -19,7 +19,7 @@ public static class DiagnosticLog
         {
             atUtc = DateTimeOffset.UtcNow, update.State, update.Message, update.Rx, update.Tx,
             update.Handshake, update.Internet, update.Dns, update.Address, update.Probe,
-            network = update.Network, latency = update.LatencyMs, updater = UpdatePolicy.Version, client = "0.8.12", os = Environment.OSVersion.VersionString,
+            network = update.Network, latency = update.LatencyMs, updater = UpdatePolicy.Version, client = ManagerProtocol.EngineVersion, os = Environment.OSVersion.VersionString,
             split.Mode, split.Enabled, split.KillSwitch
         }));
         while (Entries.Count > 120) Entries.Dequeue();

@@ -5,12 +5,12 @@ public enum ErrorKind { Connection, Blocked, KeyBusy }
 /// <summary>Карточка сбоя: что случилось и что может сделать пользователь.</summary>
 public sealed record ErrorCard(ErrorKind Kind, string Title, string Detail, string Action)
 {
-    public static ErrorCard Create(ErrorKind kind, string? detail = null, string? Protocol = null, IEnumerable<string>? Available = null, bool KeyBusy = false)
+    public static ErrorCard Create(ErrorKind kind, string? detail = null, string? protocol = null, IEnumerable<string>? available = null, bool keyBusy = false)
     {
-        if (KeyBusy || kind == ErrorKind.KeyBusy)
+        if (keyBusy || kind == ErrorKind.KeyBusy)
         {
-            var label = Protocol ?? "AmneziaWG 3.1";
-            var others = (Available ?? []).Where(p => !KeyUsage.SharedKey(p)).Distinct()
+            var label = protocol ?? "AmneziaWG 3.1";
+            var others = (available ?? []).Where(p => !KeyUsage.SharedKey(p)).Distinct()
                 .Select(p => DesignTokens.Protocols.TryGetValue(p, out var token) ? token.Label : p).ToList();
             return new(ErrorKind.KeyBusy, "Ключ занят другим устройством", detail ?? KeyGuard.Message(label),
                 others.Count > 0 ? "Можно подключиться через " + string.Join(" или ", others) : "Отключите VPN на другом устройстве и повторите");

@@ -30,7 +30,7 @@ public static class ManagerConnection
     {
         get
         {
-            ReadOnlySpan<string> parts = [Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MivaVan", "DALVETO Engine", "0.8.12", "Dalveto.TunnelHost.exe"];
+            ReadOnlySpan<string> parts = [Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MivaVan", "DALVETO Engine", ManagerProtocol.EngineVersion, "Dalveto.TunnelHost.exe"];
             return Path.Combine([.. parts]);
         }
     }
@@ -38,7 +38,7 @@ public static class ManagerConnection
     {
         using var manager = OpenSCManager(null, null, 1);
         if (manager.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-        var handle = OpenService(manager, "DALVETO-Manager", 0x15);
+        var handle = OpenService(manager, ManagerProtocol.ServiceName, 0x15);
         if (!handle.IsInvalid) return handle;
         var code = Marshal.GetLastWin32Error();
         handle.Dispose();

@@ -9,7 +9,6 @@ namespace Dalveto.Desktop.Core;
 
 public static class ServiceRules
 {
-    private const string PinnedPublicKey = "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA0jicVBHqrXac6cfEAVMI\nxip2iGBBcesXUYLHacJYdMbGx/UDobW+rVhyuxSKrol/HAnKwCkIY48PUeKzwIXi\nc5wD/GuVHRvBntdQOBuWsJLFRLHkvnHLrpX/17UPHBirigLwkAmlmwYtJ6n+Hb1C\nZ+I9b/y7juL6LU2o579WgCFj8NFWpvsn+Sa0wxBrOVodrV3MOBUFWr/P5gXRNjRV\nm5IqhgjiSM+k82mtW6Mm4iNVOCRZhWwRZnv3knGVj/iMAPah+mvt8HWSglgPWJfT\nbDbsKp4A8iOR7c3hHULC2V/nt8D4WIcKABRYS7wYuC5/FlTMTgX/sKToSlixC9J3\neZFR5CPgPWpqpJ/8I3kaxOygZ/xpEIy2UGwuYY+mcWlniP/Sjlf1ajWWs4U1Y9Wm\nziCCnsjjGlu3OUxiEffZtWZCv0rUC+LINICdGOW3U6AhFIU2HABveHXcH9kSvqgO\nNsCu0ufzz3JVcnUBjlQPUu+dDKHaI1eO9FSmEYGTXpC7AgMBAAE=\n-----END PUBLIC KEY-----";
     private static readonly SemaphoreSlim Gate = new(1, 1);
     private static ServiceRuleSnapshot? current;
     private static bool Optional(string id) => id is "battlenet" or "antigravity" or "stalcraft";
@@ -40,11 +39,11 @@ public static class ServiceRules
     {
         if(body.Length>524_288 || signature.Length>2_048) throw new ApiException("Слишком большой каталог правил", false, false, 0);
         using var trusted = RSA.Create();
-        trusted.ImportFromPem((publicKey??PinnedPublicKey).AsSpan());
+        trusted.ImportFromPem((publicKey??UpdatePolicy.PublicKey).AsSpan());
         if(!trusted.VerifyData(body, Convert.FromBase64String(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new ApiException("Подпись правил не прошла проверку", false, false, 0);
         using var document=JsonDocument.Parse(body, new JsonDocumentOptions{MaxDepth=8});
         var root=document.RootElement;
-        if(root.GetProperty("Schema").GetInt32()!=1 || root.GetProperty("AppId").GetString()!="MivaVan.DALVETO" || root.GetProperty("Purpose").GetString()!="service-routes") throw new ApiException("Неизвестный каталог правил", false, false, 0);
+        if(root.GetProperty("Schema").GetInt32()!=1 || root.GetProperty("AppId").GetString()!=UpdatePolicy.AppId || root.GetProperty("Purpose").GetString()!="service-routes") throw new ApiException("Неизвестный каталог правил", false, false, 0);
         var now = clock ?? DateTimeOffset.UtcNow;
         var generated=root.GetProperty("GeneratedAt").GetDateTimeOffset();
         var expires=root.GetProperty("ExpiresAt").GetDateTimeOffset();

@@ -33,7 +33,7 @@ namespace Dalveto.Desktop.Core
     {
         public string Title => string.IsNullOrWhiteSpace(Label) ? "Без подписи" : Label.Trim();
         public bool Paused => KeyStatus == "paused";
-        public bool ForAmnezia => Kind == "amnezia";
+        public bool ForAmnezia => Kind == TenantKeyKinds.Amnezia;
 
         /// <summary>Когда видели клиента и сколько он прокачал.</summary>
         public string Status(DateTimeOffset now)

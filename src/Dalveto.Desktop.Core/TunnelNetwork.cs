@@ -10,7 +10,7 @@ public sealed record TunnelNetworkSnapshot(
     string Adapter, uint? InterfaceIndex, string Status,
     NetworkAddressInfo[] Addresses, RouteProbeInfo[] Probes, RouteEntryInfo[] Routes)
 {
-    public bool AddressReady => InterfaceIndex is > 0 and var _ && Status is "Up" &&
+    public bool AddressReady => InterfaceIndex is > 0 && Status is "Up" &&
         Addresses.Any(a => a.UsableV4);
 
     public bool RoutesReady => AddressReady && Probes.Count(p => p.Scope == "system") == 2 &&

@@ -43,7 +43,7 @@ NsCu0ufzz3JVcnUBjlQPUu+dDKHaI1eO9FSmEYGTXpC7AgMBAAE=
 """;
 }
 
-/// <summary>User choice is kept outside VClient.json's session fields and survives client updates.</summary>
+/// <summary>User choice is kept outside the session file session.dat and survives client updates.</summary>
 public sealed class UpdateSettings
 {
     private static string DirectoryPath =>

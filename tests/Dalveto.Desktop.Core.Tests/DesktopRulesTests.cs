@@ -28,7 +28,7 @@ public class DesktopRulesTests
         Assert.Equal(ErrorKind.KeyBusy, card.Kind);
         Assert.Equal(KeyGuard.Message("AmneziaWG 3.1"), card.Detail);
         Assert.Equal("Можно подключиться через VLESS Reality или Hysteria2", card.Action);
-        Assert.Equal("Отключите VPN на другом устройстве и повторите", ErrorCard.Create(ErrorKind.KeyBusy, Protocol: "AmneziaWG 3.1", Available: ["awg31"], KeyBusy: true).Action);
+        Assert.Equal("Отключите VPN на другом устройстве и повторите", ErrorCard.Create(ErrorKind.KeyBusy, protocol: "AmneziaWG 3.1", available: ["awg31"], keyBusy: true).Action);
         Assert.Equal(ErrorKind.Blocked, ErrorCard.Create(ErrorKind.Blocked, "Связь потеряна").Kind);
     }
 
