@@ -66,7 +66,7 @@ internal static class AdapterDns
                     Flags = family == System.Net.Sockets.AddressFamily.InterNetwork ? 2UL : 3,
                     NameServer = text,
                 };
-            var error = SetInterfaceDnsSettings(id, ref values);
+                var error = SetInterfaceDnsSettings(id, ref values);
                 if (error != 0) throw new System.ComponentModel.Win32Exception((int)error);
             }
             finally { Marshal.FreeHGlobal(text); }

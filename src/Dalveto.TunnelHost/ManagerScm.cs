@@ -92,7 +92,7 @@ internal static class ManagerScm
     public static async Task RemoveOld()
     {
         using var manager = Manager();
-        using var service = OpenService(manager, "DALVETO-Manager", 0x10025);
+        using var service = OpenService(manager, ManagerProtocol.ServiceName, 0x10025);
         if (service.IsInvalid)
         {
             if (Marshal.GetLastWin32Error() == 1060) return;
@@ -132,7 +132,7 @@ internal static class ManagerScm
         {
             for (var index = 0; index < 60; index++)
             {
-                service = CreateService(manager, "DALVETO-Manager", "DALVETO — сетевой сервис", 0xF01FF, 0x10, 2, 1,
+                service = CreateService(manager, ManagerProtocol.ServiceName, "DALVETO — сетевой сервис", 0xF01FF, 0x10, 2, 1,
                     "\"" + NativeRuntime.Host + "\" --manager-service", null, IntPtr.Zero, dependencies, null, null);
                 if (!service.IsInvalid) break;
                 var error = Marshal.GetLastWin32Error();
@@ -148,7 +148,7 @@ internal static class ManagerScm
                 Check(ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, 1, out var descriptor, IntPtr.Zero));
                 try { Check(SetServiceObjectSecurity(service, 0x00000004, descriptor)); }
                 finally { LocalFree(descriptor); }
-                BundleEnvironment("DALVETO-Manager");
+                BundleEnvironment(ManagerProtocol.ServiceName);
             }
         }
         finally { Marshal.FreeHGlobal(dependencies); }
@@ -157,7 +157,7 @@ internal static class ManagerScm
     public static void DeleteSelf()
     {
         using var manager = Manager();
-        using var service = OpenService(manager, "DALVETO-Manager", 0x00010001);
+        using var service = OpenService(manager, ManagerProtocol.ServiceName, 0x00010001);
         if (service.IsInvalid) return;
         Validate(service);
         Check(DeleteService(service));
@@ -165,7 +165,7 @@ internal static class ManagerScm
 
     public static void BundleEnvironment(string name)
     {
-        if (name is not ("DALVETO-Manager" or "DALVETO-AWG" or "DALVETO-PROXY")) throw new ApiException("Недопустимая служба");
+        if (name is not (ManagerProtocol.ServiceName or "DALVETO-AWG" or "DALVETO-PROXY")) throw new ApiException("Недопустимая служба");
         using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Services\\" + name, true);
         key!.SetValue("Environment", new[] { "DOTNET_BUNDLE_EXTRACT_BASE_DIR=" + Path.Combine(NativeRuntime.Data, "bundle-cache") },
             Microsoft.Win32.RegistryValueKind.MultiString);

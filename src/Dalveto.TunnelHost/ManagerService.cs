@@ -64,8 +64,8 @@ namespace Dalveto.TunnelHost
                     }
                     return 0;
                 };
-        statusHandle = RegisterServiceCtrlHandlerEx("DALVETO-Manager", control, IntPtr.Zero);
-        if (statusHandle == IntPtr.Zero)
+                statusHandle = RegisterServiceCtrlHandlerEx(ManagerProtocol.ServiceName, control, IntPtr.Zero);
+                if (statusHandle == IntPtr.Zero)
                 {
                     return;
                 }
@@ -92,7 +92,7 @@ namespace Dalveto.TunnelHost
             };
             var entries = new[]
             {
-                new Entry { Name = "DALVETO-Manager", Main = Marshal.GetFunctionPointerForDelegate(main) },
+                new Entry { Name = ManagerProtocol.ServiceName, Main = Marshal.GetFunctionPointerForDelegate(main) },
                 new Entry()
             };
             return StartServiceCtrlDispatcher(entries) ? 0 : 1;
@@ -131,7 +131,7 @@ namespace Dalveto.TunnelHost
                 {
                     throw new IOException();
                 }
-            await RecoverNetwork(GuardRecoveryReason.ServiceStart);
+                await RecoverNetwork(GuardRecoveryReason.ServiceStart);
                 while (!Stop.IsCancellationRequested)
                 {
                     using var pipe = LocalPipe.CreateManager(config.OwnerSid);
@@ -176,7 +176,6 @@ namespace Dalveto.TunnelHost
         public static async Task<int> Install(string name, int uiPid)
         {
             Exception? error = null;
-            int result;
             using (var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 await client.ConnectAsync(30000);
@@ -220,9 +219,8 @@ namespace Dalveto.TunnelHost
                 {
                     ExceptionDispatchInfo.Capture(error).Throw();
                 }
-                result = completed;
+                return completed;
             }
-            return result;
         }
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

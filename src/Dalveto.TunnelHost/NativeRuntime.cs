@@ -108,7 +108,7 @@ internal static class NativeRuntime
         File.Move(temporary, ProfilesFile, true);
     }
 
-    public static (ProfileBundle, DateTimeOffset)? LoadProfiles(string token)
+    public static (ProfileBundle Bundle, DateTimeOffset SavedAt)? LoadProfiles(string token)
     {
         try
         {

@@ -96,7 +96,7 @@ internal static class Program
         await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
         return await BrokerSession(reader, async value => await writer.WriteLineAsync(JsonSerializer.Serialize(value, Json)));
     }
-    internal static async Task<int> BrokerSession(StreamReader reader, Func<TunnelEvent, Task> Send)
+    internal static async Task<int> BrokerSession(StreamReader reader, Func<TunnelEvent, Task> send)
     {
         using var lease = new BrokerLease();
         try
@@ -113,18 +113,18 @@ internal static class Program
                 if (KernelGuard.Active) KernelGuard.Release();
                 ManagerScm.DeleteSelf();
                 ManagerService.FinishUninstall();
-                await Send(new TunnelEvent("uninstalled", "Сетевой сервис DALVETO удалён"));
+                await send(new TunnelEvent("uninstalled", "Сетевой сервис DALVETO удалён"));
                 return 0;
             }
             if (request?.Action is "guard-test" or "restore-internet")
             {
-                if (request.Action == "guard-test") await Send(new TunnelEvent("checked", await KernelGuard.SelfTest()));
+                if (request.Action == "guard-test") await send(new TunnelEvent("checked", await KernelGuard.SelfTest()));
                 else
                 {
                     await Scm.Stop(true, default);
                     await Scm.Stop(true, default, "DALVETO-PROXY");
                     KernelGuard.Release();
-                    await Send(new TunnelEvent("stopped", "Обычный интернет восстановлен. Фильтры защиты DALVETO сняты"));
+                    await send(new TunnelEvent("stopped", "Обычный интернет восстановлен. Фильтры защиты DALVETO сняты"));
                 }
                 return 0;
             }
@@ -142,11 +142,11 @@ internal static class Program
             }
             catch (Exception error) when (ProfileCache.UseCacheFor(error))
             {
-                var cachedBundle = NativeRuntime.LoadProfiles(request.Token)?.Item1;
+                var cachedBundle = NativeRuntime.LoadProfiles(request.Token)?.Bundle;
                 if (cachedBundle == null)
                     throw new ApiException("Сервер DALVETO недоступен, а сохранённых профилей на этом ПК нет. Подключитесь, когда сервер ответит");
                 bundle = cachedBundle;
-                await Send(new TunnelEvent("starting", "Сервер DALVETO недоступен · подключаем по сохранённым профилям"));
+                await send(new TunnelEvent("starting", "Сервер DALVETO недоступен · подключаем по сохранённым профилям"));
             }
             var profile = bundle.Profiles.SingleOrDefault(p => p.Id == request.ProfileId && p.CanConnect && p.ExpiresAt > DateTimeOffset.UtcNow)
                 ?? throw new ApiException("Профиль больше недоступен. Обновите подписку");
@@ -154,10 +154,10 @@ internal static class Program
             {
                 var rulesDirectory = Path.Combine(NativeRuntime.Data, "routes");
                 NativeRuntime.ProtectedDirectory(rulesDirectory);
-                await Send(new TunnelEvent("starting", "Проверяем актуальность правил сервисов…"));
+                await send(new TunnelEvent("starting", "Проверяем актуальность правил сервисов…"));
                 try { await ServiceRules.Refresh(rulesDirectory, false, opening.Token); }
                 catch (OperationCanceledException) when (opening.IsCancellationRequested) { }
-                await Send(new TunnelEvent("starting", "Применяем правила сервисов · " + ServiceRules.Version));
+                await send(new TunnelEvent("starting", "Применяем правила сервисов · " + ServiceRules.Version));
             }
             var command = LocalPipe.ReadLine(reader, CancellationToken.None);
             using var subscriptionCheck = new BackgroundProfileCheck(api.Profiles,
@@ -167,16 +167,16 @@ internal static class Program
                 report => useProxy
                     ? ProxySession.Run(profile, command, report, split, bundle, subscriptionCheck)
                     : RunNative(profile, command, report, split, bundle, subscriptionCheck),
-                Send, () => { if (KernelGuard.Active) KernelGuard.Release(); });
+                send, () => { if (KernelGuard.Active) KernelGuard.Release(); });
         }
         catch (Exception error)
         {
-            try { await Send(new TunnelEvent("error", FailureMessage(error))); } catch { }
+            try { await send(new TunnelEvent("error", FailureMessage(error))); } catch { }
             return 1;
         }
     }
     private static async Task<TunnelAttempt> RunNative(VpnProfile profile, Task<string> command,
-        Func<TunnelEvent, Task> Send, SplitSettings split, ProfileBundle bundle, BackgroundProfileCheck subscriptionCheck)
+        Func<TunnelEvent, Task> send, SplitSettings split, ProfileBundle bundle, BackgroundProfileCheck subscriptionCheck)
     {
         const int MaxWireGuardConfig = 64 * 1024;
         const uint ServiceStopped = 1;
@@ -191,7 +191,7 @@ internal static class Program
             if (profile.Format != "awg-conf") throw new ApiException("Неподдерживаемый формат профиля");
             var parsedConfig = AwgConfiguration.Parse(profile.Payload);
             var config = parsedConfig.Text;
-            await Send(new TunnelEvent("starting", "Windows разрешила запуск. Подготавливаем туннель…"));
+            await send(new TunnelEvent("starting", "Windows разрешила запуск. Подготавливаем туннель…"));
             await Scm.Stop(true, default);
             await Scm.Stop(true, default, "DALVETO-PROXY");
             endpointRoute = await EndpointRoute.Protect(parsedConfig.Endpoint);
@@ -209,11 +209,11 @@ internal static class Program
             Scm.Start(Environment.ProcessId);
             await AdapterDns.Apply(parsedConfig.DnsServers);
             routeLease = await EndpointRoute.TunnelLease.Create("DALVETO-AWG", async snapshot =>
-                await Send(new TunnelEvent("validating", "Проверяем готовность адреса и маршрутов Windows…", Network: snapshot)));
+                await send(new TunnelEvent("validating", "Проверяем готовность адреса и маршрутов Windows…", Network: snapshot)));
             if (kernelGuard != null) kernelGuard.Attach("DALVETO-AWG");
             endpointRoute.VerifyBypass();
             Interlocked.Exchange(ref config, string.Empty);
-            await Send(new TunnelEvent("handshaking", "Служба запущена. Ждём ответ сервера AmneziaWG…"));
+            await send(new TunnelEvent("handshaking", "Служба запущена. Ждём ответ сервера AmneziaWG…"));
             var openedAt = DateTimeOffset.UtcNow;
             using var internetCheck = new BackgroundInternetCheck(token => InternetProbe(0, "", token));
             var health = new TunnelHealth();
@@ -232,10 +232,10 @@ internal static class Program
             {
                 subscriptionCheck.Poll();
                 var status = Scm.GetStatus("DALVETO-AWG");
-                if (status.Item1 == ServiceStopped) throw new TunnelInterruptedException("Служба AmneziaWG остановилась.");
+                if (status.State == ServiceStopped) throw new TunnelInterruptedException("Служба AmneziaWG остановилась.");
                 if (!health.Routes(() => { endpointRoute.VerifyBypass(); EndpointRoute.VerifyTunnel("DALVETO-AWG"); }, presumablyHealthy, kernelGuard != null))
                 {
-                    await Send(new TunnelEvent("limited", "Проверяем маршруты Windows после потери связи…"));
+                    await send(new TunnelEvent("limited", "Проверяем маршруты Windows после потери связи…"));
                     await Task.WhenAny(command, Task.Delay(2000));
                     continue;
                 }
@@ -257,7 +257,7 @@ internal static class Program
                 }
                 var phase = verifiedAt == null ? "handshaking" :
                     connected ? "connected" : presumablyHealthy ? "limited" : "validating";
-                await Send(new TunnelEvent(phase,
+                await send(new TunnelEvent(phase,
                     verifiedAt == null ? "Ждём рукопожатие с сервером…" :
                     connected ? "Подключено · интернет работает" : "Туннель подключён · интернет пока не подтверждён",
                     state.Rx, state.Tx, state.Handshake, connected, dnsServers, tunnelAddress, verification,
@@ -269,23 +269,23 @@ internal static class Program
                 await Task.WhenAny(command, Task.Delay(2000));
             }
             var line = await command;
-            var veryfastDisconnect = TunnelRequest.IsDisconnect(line);
-            await Send(new TunnelEvent("disconnecting", "Отключаем туннель и восстанавливаем сеть…"));
+            var disconnectRequested = TunnelRequest.IsDisconnect(line);
+            await send(new TunnelEvent("disconnecting", "Отключаем туннель и восстанавливаем сеть…"));
             await Scm.Stop(true, default);
             started = false;
             endpointRoute.Dispose();
             endpointRoute = null;
-            if (veryfastDisconnect)
+            if (disconnectRequested)
             {
                 if (kernelGuard != null) KernelGuard.Release();
                 kernelGuard = null;
-                await Send(new TunnelEvent("stopped", "VPN отключён · маршруты туннеля удалены"));
+                await send(new TunnelEvent("stopped", "VPN отключён · маршруты туннеля удалены"));
             }
             else
             {
                 if (kernelGuard != null) kernelGuard.Publish("blocked");
-                if (kernelGuard != null) await Send(new TunnelEvent("blocked", "Связь с приложением потеряна. Защита блокирует выход вне DALVETO"));
-                else await Send(new TunnelEvent("stopped", "VPN отключён · маршруты туннеля удалены"));
+                if (kernelGuard != null) await send(new TunnelEvent("blocked", "Связь с приложением потеряна. Защита блокирует выход вне DALVETO"));
+                else await send(new TunnelEvent("stopped", "VPN отключён · маршруты туннеля удалены"));
             }
             return new TunnelAttempt(0, null, false);
         }

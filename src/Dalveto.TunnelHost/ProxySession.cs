@@ -64,9 +64,9 @@ internal static class ProxySession
                 split.Apply(basisJson, probePort, password);
             }
             NativeRuntime.SaveSecret(JsonSerializer.Serialize(
-                new ProxyPlan { Xray = basisJson, Awg = bridge }), 4 * 1024 * 1024);
+                new ProxyPlan { Xray = basisJson, Awg = bridge }), ProxyPlan.MaxBytes);
             Scm.Start(Environment.ProcessId, "DALVETO-PROXY");
-            var started_at = DateTimeOffset.UtcNow;
+            var startedAt = DateTimeOffset.UtcNow;
             using var probes = new BackgroundInternetCheck(token =>
                 Program.InternetProbe(probePort, password, token));
             var health = new TunnelHealth();
@@ -83,20 +83,20 @@ internal static class ProxySession
                 var now = DateTimeOffset.UtcNow;
                 subscriptionCheck.Poll();
                 var service = Scm.GetStatus("DALVETO-PROXY");
-                if (service.Item1 == 1)
+                if (service.State == 1)
                 {
-                    var message = service.Item3 switch
+                    var message = service.ServiceExit switch
                     {
                         2 => "Сетевая служба не смогла прочитать конфигурацию маршрутов.",
                         3 => "Мост AmneziaWG остановился.",
                         4 => "Движок маршрутизации Xray остановился.",
-                        _ => $"Сетевая служба VPN остановилась (код Windows {service.Item2})."
+                        _ => $"Сетевая служба VPN остановилась (код Windows {service.Win32Exit})."
                     };
-                    if (service.Item3 == 2)
+                    if (service.ServiceExit == 2)
                         throw new ApiException(message, false, false);
                     throw new TunnelInterruptedException(message);
                 }
-                if (service.Item1 == 3)
+                if (service.State == 3)
                 {
                     trafficSince ??= now;
                     if (now - trafficSince > TimeSpan.FromSeconds(15))
@@ -155,7 +155,7 @@ internal static class ProxySession
                     connected ? "connected" : sustained ? "limited" : "validating",
                     connected ? "Подключено · интернет работает" : $"Проверяем интернет через {profile.ProtocolLabel}…",
                     bytesRx, bytesTx, 0, connected, dns, interfaceAddresses, testTarget, null, connected ? pingMs : 0));
-                if (!sustained && DateTimeOffset.UtcNow - nextCheck.GetValueOrDefault(started_at) > TimeSpan.FromSeconds(25))
+                if (!sustained && DateTimeOffset.UtcNow - nextCheck.GetValueOrDefault(startedAt) > TimeSpan.FromSeconds(25))
                     throw new TunnelInterruptedException($"Передача данных через {profile.ProtocolLabel} не прошла проверку.");
                 await Task.WhenAny(command, Task.Delay(1500));
             }
@@ -184,13 +184,13 @@ internal static class ProxySession
         catch (Exception ex)
         {
             var snapshot = ex is TunnelNetworkException netFailure ? netFailure.Snapshot : started ? EndpointRoute.Inspect("DALVETO-PROXY") : null;
-            bool outsideVisible = true;
+            bool cleaned = true;
             if (started)
             {
                 try { await Scm.Stop(true, CancellationToken.None, "DALVETO-PROXY"); started = false; }
-                catch { outsideVisible = false; }
+                catch { cleaned = false; }
             }
-            return Program.FailedAttempt(ex, snapshot, killSwitch, outsideVisible, command);
+            return Program.FailedAttempt(ex, snapshot, killSwitch, cleaned, command);
         }
         finally
         {

@@ -25,14 +25,14 @@ sealed class XrayProcess : IDisposable
     }
     static async Task Drain(StreamReader reader)
     {
-        char[] bytes = new char[1024];
-        try { while (await reader.ReadAsync(bytes) != 0) { } } catch (IOException) { }
+        char[] buffer = new char[1024];
+        try { while (await reader.ReadAsync(buffer) != 0) { } } catch (IOException) { }
     }
 
     public static async Task<XrayProcess> Start(string executable, string configuration, bool bridge = false)
     {
         // Verify the executable against its expected hash before creating the job or starting the child.
-        NativeRuntime.Verify(executable, bridge ? "BD817645A0799359BE739527B15F1DFB09DB75EDFE55877BECD95BE12377F784" : "D5B558191CCCB1E92A5772B68B8CAB67717B26F634B0F15153215F65AE982A7E");
+        NativeRuntime.Verify(executable, NativeRuntime.NativeFiles[bridge ? 3 : 2].Sha256);
         var job = CreateJobObject(nint.Zero, null);
         if (job.IsInvalid) throw new ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         var info = new Limits
@@ -41,9 +41,9 @@ sealed class XrayProcess : IDisposable
         };
         if (!SetInformationJobObject(job, 9, ref info, (uint)Marshal.SizeOf<Limits>()))
         {
-            int ex = Marshal.GetLastWin32Error();
+            int error = Marshal.GetLastWin32Error();
             job.Dispose();
-            throw new ComponentModel.Win32Exception(ex);
+            throw new ComponentModel.Win32Exception(error);
         }
         Process? child = null;
         try
