@@ -352,23 +352,23 @@ public partial class MainWindow : Window
         };
         if (IsVisible) dialog.Owner = this;
         var root = new Grid { Margin = new Thickness(20) };
-        foreach (var _ in new GridLength[] {
+        foreach (var height in new GridLength[] {
             GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto })
-            root.RowDefinitions.Add(new RowDefinition { Height = _ });
+            root.RowDefinitions.Add(new RowDefinition { Height = height });
         Text("Опишите, что случилось", 0, false, 0).FontSize = 17;
         ((TextBlock)root.Children[^1]).FontWeight = FontWeights.SemiBold;
         Text("Вместе с сообщением в поддержку уйдут сведения о подключении — они помогут быстрее разобраться. Ключи, пароли и посещённые сайты не отправляются.", 1, true, 0);
         Text("Ваше сообщение (необязательно)", 2, false, 8);
-        var comment = new TextBox { MaxLength = 1000, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxHeight = 120, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(10) };
+        var comment = new TextBox { MaxLength = SupportReport.MaxComment, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxHeight = 120, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(10) };
         System.Windows.Automation.AutomationProperties.SetName(comment, "Комментарий для поддержки");
         Grid.SetRow(comment, 3); root.Children.Add(comment);
         // The counter is the writing aid: it says how much has been said out of what the transport
         // accepts, and turns amber when less than a tenth remains — before HTTP would refuse.
-        var state = Text("0 из 1000", 4, true, 6);
+        var state = Text($"0 из {SupportReport.MaxComment}", 4, true, 6);
         comment.TextChanged += (_, _) =>
         {
-            var left = Math.Max(0, 1000 - SupportReport.Comment(comment.Text).Length);
-            state.Text = $"{1000 - left} из 1000";
+            var left = Math.Max(0, SupportReport.MaxComment - SupportReport.Comment(comment.Text).Length);
+            state.Text = $"{SupportReport.MaxComment - left} из {SupportReport.MaxComment}";
             state.Foreground = (Brush)FindResource(left < 100 ? "WarningBrush" : "MutedBrush");
         };
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };

@@ -74,15 +74,15 @@ public partial class MainWindow : Window
         }
         if (mode is "own" or "people")
         {
-            var people = new[]
+            var people = new (string Id, string Server, string Owner)[]
             {
                 ("tenant-7", "Дача", "Иван (@ivan)"),
                 ("tenant-3", "Хельсинки", "Мария")
             };
             var rows = people.Select(p => new VpnProfile
                 {
-                    Id = p.Item1, Protocol = "awg31", Name = $"{p.Item2} · {p.Item3}",
-                    SelfHost = true, People = true, ServerName = p.Item2, OwnerName = p.Item3,
+                    Id = p.Id, Protocol = "awg31", Name = $"{p.Server} · {p.Owner}",
+                    SelfHost = true, People = true, ServerName = p.Server, OwnerName = p.Owner,
                     ExpiresAt = new(2027, 4, 12, 0, 0, 0, TimeSpan.Zero)
                 })
                 .ToList();

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool DestroyIcon(IntPtr handle);
 
-    static Dalveto.Desktop.Core.AutoCandidate Candidate(VpnProfile profile, bool keyBusy = false) =>
+    static AutoCandidate Candidate(VpnProfile profile, bool keyBusy = false) =>
         new(profile.Id, profile.Protocol, profile.AvailabilityMs, profile.AvailabilityFailed, keyBusy);
 
     void AutoChanged(object sender, RoutedEventArgs e)

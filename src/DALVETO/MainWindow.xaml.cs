@@ -34,7 +34,6 @@ namespace Dalveto.Desktop;
 
 public partial class MainWindow : Window
 {
-    #region Поверхность
     #region Состояние
     private readonly System.Windows.Threading.DispatcherTimer availabilityTimer = new()
     {
@@ -77,7 +76,6 @@ public partial class MainWindow : Window
     private Func<bool> guardActive = () => GuardStatus.Read().Active;
     private CancellationTokenSource? loginAttempt;
     private string? telegramUrl;
-    #endregion
     #endregion
     #region Окно
     public MainWindow(string? preview = null)
@@ -365,8 +363,8 @@ public partial class MainWindow : Window
     {
         VersionText.Text = $"{UpdatePolicy.Version} · Windows";
         updateSettings = previewMode ? new() { Automatic = false } : UpdateSettings.Load();
-        ((WpfCheckBox)AutomaticUpdates).IsChecked = updateSettings.Automatic;
-        ((WpfCheckBox)BetaUpdates).IsChecked = updateSettings.Channel == "beta";
+        AutomaticUpdates.IsChecked = updateSettings.Automatic;
+        BetaUpdates.IsChecked = updateSettings.Channel == "beta";
         UpdateVersionText.Text = $"Версия {UpdatePolicy.Version}";
         if (previewMode)
             UpdateStateText.Text = "Предпросмотр · обновления не запускаются";
@@ -567,9 +565,9 @@ public partial class MainWindow : Window
         if (initializingUpdates || previewMode || updateBusy) return;
         try
         {
-            string selectedChannel = ((WpfCheckBox)BetaUpdates).IsChecked == true ? "beta" : "stable";
+            string selectedChannel = BetaUpdates.IsChecked == true ? "beta" : "stable";
             bool channelChanged = updateSettings.Channel != selectedChannel;
-            updateSettings.Automatic = ((WpfCheckBox)AutomaticUpdates).IsChecked == true;
+            updateSettings.Automatic = AutomaticUpdates.IsChecked == true;
             updateSettings.Channel = selectedChannel;
             updateSettings.Save();
             if (channelChanged)

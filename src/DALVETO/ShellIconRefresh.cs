@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
-namespace Dalveto.Desktop.Core;
+namespace Dalveto.Desktop;
 
 internal static class ShellIconRefresh
 {
