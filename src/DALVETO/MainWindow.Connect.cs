@@ -111,8 +111,8 @@ public partial class MainWindow
     /// <summary>Состояние на кнопке питания.</summary>
     void PresentState(string state)
     {
-        if (animatedState == state) return;
-        animatedState = state;
+        if (shownState == state) return;
+        shownState = state;
         PowerLabel.Text = state switch
         {
             "connected" or "limited" or "recovering" => "Отключить",

@@ -281,10 +281,10 @@ public partial class MainWindow : Window
         else if (RoutingTunnelActive && RoutingSaveState.Text.StartsWith("Сохранено. Переподключитесь", StringComparison.Ordinal))
             detail += " Правила сохранены, но применятся после переподключения.";
         // One HEAD proves a page answers — measured only while VPN is connected.
-        var fast = tunnel.IsActive && lastTunnelState is "connected" or "limited";
-        SiteDetailText.Text = fast || previewMode ? detail + " Измеряем время ответа…" : detail + " Время ответа измеряется при включённом VPN.";
+        var measurable = tunnel.IsActive && lastTunnelState is "connected" or "limited";
+        SiteDetailText.Text = measurable || previewMode ? detail + " Измеряем время ответа…" : detail + " Время ответа измеряется при включённом VPN.";
         if (previewMode) { SiteDetailText.Text = detail + " Демонстрация · сеть не вызывается."; return; }
-        if (!fast) return;
+        if (!measurable) return;
         siteCheck?.Cancel();
         siteCheck?.Dispose();
         siteCheck = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
         foreach (var choice in AutoSelect.Order)
         {
             var item = new WindowsFormsToolStripMenuItem(
-                DesignTokens.Protocols.TryGetValue(choice, out var tone) ? tone.Label : choice, null,
+                DesignTokens.Protocols.TryGetValue(choice, out var token) ? token.Label : choice, null,
                 (_, _) => SelectProtocolFromTray(choice));
             protocols.DropDownItems.Add(item);
             trayProtocols.Add((item, choice));

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     ErrorCard? errorCard;
     string? lastTunnelState;
     readonly bool previewMode;
-    string? animatedState;
+    string? shownState;
     SelfhostInfo? selfhost;
     TenantResponse? tenant;
     bool selfhostBusy, selfhostInvoiceSent, tenantKeysFull;

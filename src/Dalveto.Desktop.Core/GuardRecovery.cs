@@ -19,11 +19,11 @@ public static class GuardRecovery
     public static async Task<bool> Run(GuardRecoveryReason reason, GuardStatus saved,
         string currentBootId, Func<Task> stopTunnels, Action releaseFilters)
     {
-        var current = reason is GuardRecoveryReason.WindowsShutdown ||
+        var recover = reason is GuardRecoveryReason.WindowsShutdown ||
             (reason is GuardRecoveryReason.ServiceStart &&
              (saved.IsPreviousBoot(currentBootId) ||
               (saved.Active && saved.Phase is "windows-shutdown")));
-        if (!current) return false;
+        if (!recover) return false;
         await stopTunnels();
         releaseFilters();
         return true;

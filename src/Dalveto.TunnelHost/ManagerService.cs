@@ -125,9 +125,9 @@ namespace Dalveto.TunnelHost
             }
             var config = JsonSerializer.Deserialize<Configuration>(File.ReadAllText(ConfigPath)) ?? throw new IOException();
             _ = new SecurityIdentifier(config.OwnerSid);
-            using (var impersonationCheck = WindowsIdentity.GetCurrent())
+            using (var serviceIdentity = WindowsIdentity.GetCurrent())
             {
-                if (impersonationCheck.User?.IsWellKnown(WellKnownSidType.LocalSystemSid) != true)
+                if (serviceIdentity.User?.IsWellKnown(WellKnownSidType.LocalSystemSid) != true)
                 {
                     throw new IOException();
                 }

@@ -72,9 +72,9 @@ internal static class ProxySession
             var health = new TunnelHealth();
             bool connected = false;
             bool sustained = false;
-            DateTimeOffset? trafficSince = null;
-            DateTimeOffset? nextCheck = null;
-            string testTarget = "not-tested";
+            DateTimeOffset? stoppingSince = null;
+            DateTimeOffset? adapterSeenAt = null;
+            string verification = "not-tested";
             long pingMs = 0;
 
             await send(new TunnelEvent("validating", "Туннель запущен. Проверяем передачу данных…", 0, 0, 0, false, "", "", "", null));
@@ -98,8 +98,8 @@ internal static class ProxySession
                 }
                 if (service.State == 3)
                 {
-                    trafficSince ??= now;
-                    if (now - trafficSince > TimeSpan.FromSeconds(15))
+                    stoppingSince ??= now;
+                    if (now - stoppingSince > TimeSpan.FromSeconds(15))
                         throw new TunnelInterruptedException("Движок маршрутизации завершает работу.");
                     await Task.WhenAny(command, Task.Delay(500));
                     continue;
@@ -123,7 +123,7 @@ internal static class ProxySession
                 {
                     tunnelRoutes ??= await EndpointRoute.TunnelLease.Create(
                         "DALVETO-PROXY", snapshot => send(new TunnelEvent("validating", "Проверяем готовность адреса и маршрутов Windows…", 0, 0, 0, false, "", "", "", snapshot)));
-                    nextCheck ??= DateTimeOffset.UtcNow;
+                    adapterSeenAt ??= DateTimeOffset.UtcNow;
                     if (killSwitch != null && !interfaceAttached)
                     {
                         killSwitch.Attach("DALVETO-PROXY");
@@ -137,7 +137,7 @@ internal static class ProxySession
                     interfaceAddresses = string.Join(", ", props.UnicastAddresses.Select(a => a.Address));
                     if (probes.Poll() is { } sample)
                     {
-                        (connected, testTarget, pingMs) = sample;
+                        (connected, verification, pingMs) = sample;
                         stats = adapter.GetIPStatistics();
                         bytesRx = stats.BytesReceived;
                         bytesTx = stats.BytesSent;
@@ -154,8 +154,8 @@ internal static class ProxySession
                 await send(new TunnelEvent(
                     connected ? "connected" : sustained ? "limited" : "validating",
                     connected ? "Подключено · интернет работает" : $"Проверяем интернет через {profile.ProtocolLabel}…",
-                    bytesRx, bytesTx, 0, connected, dns, interfaceAddresses, testTarget, null, connected ? pingMs : 0));
-                if (!sustained && DateTimeOffset.UtcNow - nextCheck.GetValueOrDefault(startedAt) > TimeSpan.FromSeconds(25))
+                    bytesRx, bytesTx, 0, connected, dns, interfaceAddresses, verification, null, connected ? pingMs : 0));
+                if (!sustained && DateTimeOffset.UtcNow - adapterSeenAt.GetValueOrDefault(startedAt) > TimeSpan.FromSeconds(25))
                     throw new TunnelInterruptedException($"Передача данных через {profile.ProtocolLabel} не прошла проверку.");
                 await Task.WhenAny(command, Task.Delay(1500));
             }
