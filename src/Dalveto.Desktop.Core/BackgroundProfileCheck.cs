@@ -28,7 +28,7 @@ public sealed class BackgroundProfileCheck : IDisposable
         this.profileId = profileId;
         this.protocol = protocol;
         period = interval ?? TimeSpan.FromSeconds(60);
-        next = DateTimeOffset.UtcNow + (interval ?? TimeSpan.FromSeconds(60));
+        next = DateTimeOffset.UtcNow + period;
         expiry = expires;
     }
 

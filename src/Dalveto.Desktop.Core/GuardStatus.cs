@@ -19,9 +19,9 @@ public sealed class GuardStatus
     public string BootId { get; init; } = "";
     public DateTimeOffset BootTime { get; init; }
 
-    public static string DirectoryPath => System.IO.Path.Combine(Environment.GetFolderPath(
+    public static string DirectoryPath => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.CommonApplicationData), "MivaVan DALVETO Guard");
-    public static string FilePath => System.IO.Path.Combine(DirectoryPath, "state.json");
+    public static string FilePath => Path.Combine(DirectoryPath, "state.json");
 
     // Время текущей загрузки по счётчику миллисекунд с её начала, без обращения к WMI;
     // ForBoot допускает расхождение до 120 с.

@@ -50,7 +50,7 @@ public static class SiteCheck
     {
         var host = NormalizeHost(input);
         if (split.RussianDirect && RussianDirectRules.Domains.Any(domain => Matches(host, domain)))
-            return new SiteCheckResult(host, SiteRoute.Direct, "Российские сервисы напрямую");
+            return new SiteCheckResult(host, SiteRoute.Direct, RussianDirectRules.Label);
         if (!split.Enabled) return new SiteCheckResult(host, SiteRoute.Vpn, null);
         string? source = null;
         if (IPAddress.TryParse(host, out var address))
@@ -81,7 +81,7 @@ public static class SiteCheck
 
     public static string Explain(SiteCheckResult result, SplitSettings split)
     {
-        if (result.Source == "Российские сервисы напрямую")
+        if (result.Source == RussianDirectRules.Label)
             return $"{result.Host} — {result.RouteLabel}, действует правило «{result.Source}».";
         return split.Mode switch
         {

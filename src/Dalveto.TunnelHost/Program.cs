@@ -383,7 +383,7 @@ internal static class Program
             cancel.ThrowIfCancellationRequested();
             try
             {
-                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var watch = Stopwatch.StartNew();
                 using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel);
                 if (response.StatusCode == HttpStatusCode.NoContent)
                     return (true, "http-204", Math.Max(1, watch.ElapsedMilliseconds));
